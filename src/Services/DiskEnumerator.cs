@@ -40,7 +40,7 @@ namespace GhostUnpacker.Services
             var disks = new List<PhysicalDiskInfo>();
             // A root such as "C:\" is reduced to "C:" so it compares equal to the DeviceID of a
             // WMI logical disk, which has no trailing backslash.
-            string sysDrive = Path.GetPathRoot(Environment.SystemDirectory);
+            string sysDrive = string.IsNullOrEmpty(Environment.SystemDirectory) ? null : Path.GetPathRoot(Environment.SystemDirectory);
             if (!string.IsNullOrEmpty(sysDrive))
             {
                 sysDrive = sysDrive.TrimEnd('\\').ToUpperInvariant();

@@ -216,7 +216,7 @@ namespace GhostUnpacker.UI
         private void InitializeWindow()
         {
             Text = "GhostUnpacker Pro — Giải nén & Bung ảnh .GHO";
-            Size = new Size(1060, 760);
+            Size = new Size(1060, 820);
             MinimumSize = new Size(960, 680);
             StartPosition = FormStartPosition.CenterScreen;
             BackColor = Theme.BgWindow;
