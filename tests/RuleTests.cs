@@ -5,8 +5,10 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Windows.Forms;
 using GhostUnpacker.Models;
 using GhostUnpacker.Services;
+using GhostUnpacker.UI;
 using Xunit;
 using static GhostUnpacker.Tests.TestSupport;
 
@@ -210,6 +212,62 @@ namespace GhostUnpacker.Tests
             var notStarted = Run(engine, Path.Combine(NewTempDir(), "ghost64.exe"), "-chkimg,x");
             Assert.Equal(-1, notStarted.Code);
             Assert.StartsWith("[LỖI] Không thể khởi chạy", Assert.Single(notStarted.Lines));
+        }
+    }
+
+    public class MainFormGuards
+    {
+        [Fact]
+        public void Restore_StopsWithoutTargetOnTheImageDriveAndWhenNotConfirmed()
+        {
+            Assert.True(AdminHelper.IsAdministrator(), "restoring needs administrator rights: run the tests as root");
+            string dir = NewTempDir();
+            string image = WriteImage(dir, "Guard.gho");
+            WriteConfig();
+            string oldDir = Environment.CurrentDirectory;
+            try
+            {
+                using (MainForm form = OpenForm(image))
+                using (DialogAnswerer boxes = new DialogAnswerer(caption => DialogResult.No))
+                {
+                    FindButton(form, "Bung lên Ổ cứng / Phân vùng (Restore)").PerformClick();
+                    Button start = FindButton(form, "Bắt đầu Bung Ghost");
+                    start.PerformClick();
+
+                    string imageDrive = Path.GetPathRoot(image).TrimEnd('\\').ToUpperInvariant();
+                    Get<ListView>(form, "_lvDisks").Items.Cast<ListViewItem>().First(i => ((PartitionItem)i.Tag).DriveLetter == imageDrive).Selected = true;
+                    start.PerformClick();
+
+                    Environment.CurrentDirectory = dir;
+                    Get<TextBox>(form, "_txtGhoPath").Text = "Guard.gho";
+                    start.PerformClick();
+
+                    Assert.Equal(new[] { "Chưa chọn đích", "Cảnh báo an toàn dữ liệu", "Cảnh báo ghi đè dữ liệu" }, boxes.Captions);
+                    string log = Get<TextBox>(form, "_txtLog").Text;
+                    Assert.Contains("Người dùng đã hủy thao tác bung Ghost.", log);
+                    Assert.DoesNotContain("Tiến trình bung Ghost", log);
+                }
+            }
+            finally
+            {
+                Environment.CurrentDirectory = oldDir;
+            }
+        }
+
+        [Fact]
+        public void ToolJobs_AskForAnImageThenPromptForTheMissingTool()
+        {
+            WriteConfig(withTools: false);
+            using (MainForm form = OpenForm(null))
+            using (DialogAnswerer boxes = new DialogAnswerer(caption => DialogResult.Yes))
+            {
+                Button open = FindButton(form, "Mở bằng Ghost Explorer (GUI)");
+                open.PerformClick();
+                Call(form, "LoadGhoFile", WriteImage(NewTempDir(), "NoTool.gho"));
+                open.PerformClick();
+                Assert.Equal(new[] { "Thiếu tệp .GHO", "Thiếu công cụ lõi Ghost" }, boxes.Captions);
+                Assert.True(Get<Panel>(form, "_panelSettings").Visible);
+            }
         }
     }
 

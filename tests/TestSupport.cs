@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -104,6 +105,31 @@ namespace GhostUnpacker.Tests
                 if (inner != null) return inner;
             }
             return null;
+        }
+
+        /// <summary>
+        /// Answers every message box MainForm opens while it lives: a timer, which keeps ticking
+        /// inside the box's modal loop, records the caption and closes the box with answer(caption).
+        /// </summary>
+        public sealed class DialogAnswerer : IDisposable
+        {
+            private readonly System.Windows.Forms.Timer _timer = new System.Windows.Forms.Timer { Interval = 50 };
+            public readonly List<string> Captions = new List<string>();
+
+            public DialogAnswerer(Func<string, DialogResult> answer)
+            {
+                _timer.Tick += (s, e) =>
+                {
+                    foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm" && f.Visible).ToList())
+                    {
+                        Captions.Add(box.Text);
+                        box.DialogResult = answer(box.Text);
+                    }
+                };
+                _timer.Start();
+            }
+
+            public void Dispose() => _timer.Dispose();
         }
 
         /// <summary>
