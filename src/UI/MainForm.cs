@@ -43,7 +43,8 @@ namespace GhostUnpacker.UI
         private GhostEngineService _engine;
         /// <summary>
         /// Last result of GhoMetadata.Inspect. It stays null until a file loads, and RenderMetadata
-        /// returns early on null. A finished MD5 run re-renders this object with the hash added.
+        /// returns early on null. A finished MD5 run re-renders this object with the hash added when
+        /// it still describes the hashed file.
         /// </summary>
         private GhoMetadata _currentMeta;
         /// <summary>
@@ -1446,7 +1447,8 @@ namespace GhostUnpacker.UI
 
                 // Runs on the UI thread and resets the button, bar and label before reporting. An
                 // error message is checked first. A null hash with no error is reported as
-                // cancelled. Only a real hash is logged and written into the details list.
+                // cancelled. Only a real hash is logged, and it is written into the details list
+                // only while that list still shows the hashed file, not an image loaded since.
                 SafeInvoke(delegate {
                     _isHashing = false;
                     _btnMd5.Text = "Tính mã MD5";
@@ -1465,7 +1467,10 @@ namespace GhostUnpacker.UI
                     }
 
                     AppendLog("MD5: " + hash);
-                    RenderMetadata(_currentMeta, hash);
+                    if (_currentMeta != null && _currentMeta.FilePath == path)
+                    {
+                        RenderMetadata(_currentMeta, hash);
+                    }
                 });
             });
         }
