@@ -48,7 +48,7 @@ namespace GhostUnpacker.Services
 
             try
             {
-                // 1. Phategnose Disk Drive
+                // 1. Truy vấn Disk Drive
                 var diskMap = new Dictionary<int, PhysicalDiskInfo>();
                 // Missing text properties become empty strings and a missing Size becomes 0, so
                 // later formatting never meets null.
@@ -70,7 +70,7 @@ namespace GhostUnpacker.Services
                     }
                 }
 
-                // 2. Phategnose Logical Volume (Win32_LogicalDisk)
+                // 2. Truy vấn Logical Volume (Win32_LogicalDisk)
                 var volumeMap = new Dictionary<string, LogicalVolumeInfo>(StringComparer.OrdinalIgnoreCase);
                 // Letters are upper-cased and the map ignores case, so "c:" and "C:" land on the
                 // same key.
@@ -94,7 +94,7 @@ namespace GhostUnpacker.Services
                     }
                 }
 
-                // 3. Phategnose Mối quan hệ Letter-to-Partition (Win32_LogicalDiskToPartition)
+                // 3. Truy vấn Mối quan hệ Letter-to-Partition (Win32_LogicalDiskToPartition)
                 var deviceIdToDriveLetter = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
                 // Pulls the quoted DeviceID out of a WMI object path. Example:
                 // Win32_DiskPartition.DeviceID="Disk #0, Partition #1" yields Disk #0, Partition
@@ -124,7 +124,7 @@ namespace GhostUnpacker.Services
                     }
                 }
 
-                // 4. Phategnose Disk Partition (Win32_DiskPartition)
+                // 4. Truy vấn Disk Partition (Win32_DiskPartition)
                 using (var partSearcher = new ManagementObjectSearcher("SELECT DeviceID, DiskIndex, Index, Size, Type, BootPartition FROM Win32_DiskPartition"))
                 {
                     foreach (ManagementObject obj in partSearcher.Get())
