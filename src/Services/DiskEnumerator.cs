@@ -176,19 +176,19 @@ namespace GhostUnpacker.Services
                 }
 
                 // Kết hợp, sắp xếp theo index vật lý
-                foreach (var kvp in diskMap.Values)
+                foreach (var disk in diskMap.Values)
                 {
-                    kvp.Partitions.Sort((a, b) => a.PartitionIndex.CompareTo(b.PartitionIndex));
+                    disk.Partitions.Sort((a, b) => a.PartitionIndex.CompareTo(b.PartitionIndex));
 
                     // Re-index ghost partition chuẩn theo thứ tự sắp xếp
-                    for (int i = 0; i < kvp.Partitions.Count; i++)
+                    for (int i = 0; i < disk.Partitions.Count; i++)
                     {
                         // Numbers follow the sorted order with no gaps. Example: partition indexes
                         // 0, 1 and 3 become numbers 1, 2 and 3, not 1, 2 and 4.
-                        kvp.Partitions[i].GhostPartitionNumber = i + 1;
+                        disk.Partitions[i].GhostPartitionNumber = i + 1;
                     }
 
-                    disks.Add(kvp);
+                    disks.Add(disk);
                 }
 
                 // Dictionary enumeration order is unspecified, which is why the disk list is
